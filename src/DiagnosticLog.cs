@@ -65,7 +65,7 @@ internal static class DiagnosticLog
             sb.AppendLine($"MTL {UpdateChecker.CurrentVersionText}  -  diagnostic log ({reason})");
             sb.AppendLine($"started   {DateTime.Now:yyyy-MM-dd HH:mm:ss} (local)");
             sb.AppendLine($"windows   {Environment.OSVersion.VersionString}");
-            sb.AppendLine($"exe       {Environment.ProcessPath}");
+            sb.AppendLine($"exe       {System.Reflection.Assembly.GetEntryAssembly()?.Location}");
             sb.AppendLine("=========================================================");
             Append(sb.ToString());
         }

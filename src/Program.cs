@@ -75,9 +75,6 @@ static class Program
 
     static int RunGui(Config cfg)
     {
-        // Must run before the first window exists.
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
-
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

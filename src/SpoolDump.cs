@@ -163,7 +163,8 @@ internal sealed class SpoolDump
             string dest = Path.Combine(dir, Path.GetFileName(f));
             try
             {
-                File.Move(f, dest, overwrite: true);
+                File.Delete(dest);
+                File.Move(f, dest);
                 moved++;
             }
             catch (IOException e)
@@ -354,7 +355,7 @@ internal sealed class SpoolDump
         }
 
         var sessions = new List<Session>();
-        foreach (var (sessionId, g) in groups)
+        foreach (var (sessionId, g) in groups.Select(kv => (kv.Key, kv.Value)))
         {
             g.Files.Sort(SegmentOrder);
             sessions.Add(new Session(sessionId, g.Files, g.FirstOpenedUtc,
