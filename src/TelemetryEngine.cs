@@ -298,8 +298,9 @@ sealed class TelemetryEngine
         Log($"Spool {_spoolDir}");
 
         // The uploader runs on its own thread so a stalled network call never delays
-        // reading the simulator; it stops through a token linked to ct.
-        var uploadCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        // reading the simulator; it stops through its own token, cancelled after the final wait
+        // below, so that it can still send what the shutdown spooled.
+        var uploadCts = new CancellationTokenSource();
         // Stays null when upload is off, which keeps the final upload wait after the loop from
         // running.
         Thread uploadThread = null;

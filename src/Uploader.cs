@@ -34,7 +34,8 @@ sealed class Uploader
 
     /// <summary>Set by a 401: the server no longer takes this sign-in, and nothing more is sent.</summary>
     public bool AuthFailed { get; private set; }
-    public int PendingFiles { get; private set; }
+    /// <summary>Finished segments still waiting, counted on disk, so a segment finished a moment ago counts.</summary>
+    public int PendingFiles => Segments().Count;
     public long BatchesSent { get; private set; }
     public long RecordsSent { get; private set; }
     /// <summary>The last failure; cleared by the next success.</summary>
@@ -49,16 +50,13 @@ sealed class Uploader
             var failed = false;
             try
             {
-                var files = FinishedSegments();
-                PendingFiles = files.Count;
-                foreach (var file in files)
+                foreach (var file in SegmentsWithinCap())
                 {
                     if (AuthFailed || ct.IsCancellationRequested) break;
                     if (_dump is not null && _dumped.Add(file)) _dump.Copy(file);
                     failed = !Send(file);
                     if (failed) break;
                     _dumped.Remove(file);
-                    PendingFiles--;
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -71,13 +69,19 @@ sealed class Uploader
         }
     }
 
-    // The finished segments (never a .part), oldest first; past the cap the oldest are deleted.
-    List<string> FinishedSegments()
+    // The finished segments (never a .part), oldest first.
+    List<string> Segments()
     {
         var files = Streams.Select(s => Path.Combine(_spoolDir, s)).Where(Directory.Exists)
             .SelectMany(d => Directory.GetFiles(d, "*.ndjson")).ToList();
         files.Sort(SpoolDump.SegmentOrder);
+        return files;
+    }
 
+    // Past the cap, the oldest segments are deleted until the rest fit.
+    List<string> SegmentsWithinCap()
+    {
+        var files = Segments();
         long total = files.Sum(f => new FileInfo(f).Length);
         long cap = (long)(_capMb * 1024 * 1024);
         while (total > cap && files.Count > 0)
