@@ -13,9 +13,7 @@ public class RecordingTests
     // Plays the feed through the stand-in until the simulator quits; returns the engine's lines.
     List<string> Record(TelemetryEngine engine, params string[] feed)
     {
-        var path = Path.Combine(TempDir(), "feed.ndjson");
-        File.WriteAllLines(path, feed);
-        Environment.SetEnvironmentVariable("SIMCONNECT_FEED", path);
+        Feed(feed);
         var lines = new List<string>();
         engine.Logged += line => { lock (lines) lines.Add(line); };
         RunUntil(engine.Run, () => { lock (lines) return lines.Any(l => l.Contains("simulator closed")); });

@@ -19,6 +19,14 @@ static class TestSupport
         return dir;
     }
 
+    /// <summary>Points the simulator stand-in at a new feed of these lines.</summary>
+    public static void Feed(params string[] lines)
+    {
+        var path = Path.Combine(TempDir(), "feed.ndjson");
+        File.WriteAllLines(path, lines);
+        Environment.SetEnvironmentVariable("SIMCONNECT_FEED", path);
+    }
+
     /// <summary>One finished segment, written by the recorder's own SpoolWriter.</summary>
     public static string Segment(string spoolDir, string stream, string sessionId, params string[] records)
     {

@@ -38,6 +38,21 @@ public class UploadTests : IDisposable
     }
 
     [Fact]
+    public void StoppingTheEngineSendsTheSessionItWasRecording()
+    {
+        Feed("{\"seconds\": 30, \"CAMERA STATE\": 2, \"PLANE LATITUDE\": 1, \"PLANE LONGITUDE\": 1, \"TITLE\": \"T\"}");
+        var engine = new TelemetryEngine(new Config { Url = _server.Url, Spool = _spool, SettleSeconds = 0, SegmentSeconds = 60 }, "tok");
+
+        RunUntil(engine.Run, () => engine.Status.Samples >= 3);
+
+        var sent = _server.Requests.Select(r => r.Body).ToList();
+        var samples = sent.Where(b => b.GetProperty("stream").GetString() == "telemetry").Sum(b => b.GetProperty("records").GetArrayLength());
+        Assert.Equal(engine.Status.Samples, samples);
+        Assert.Contains(sent, b => b.GetProperty("stream").GetString() == "properties");
+        Assert.Empty(Directory.GetFiles(_spool, "*.ndjson", SearchOption.AllDirectories));
+    }
+
+    [Fact]
     public void A401SetsAuthFailedAndKeepsTheSegments()
     {
         _server.Status = 401;
