@@ -350,7 +350,6 @@ sealed class TelemetryEngine
                         {
                             break;
                         }
-                        continue;
                     }
                 }
 
@@ -359,7 +358,7 @@ sealed class TelemetryEngine
                     // The 200 ms timeout bounds how long a cancellation goes unnoticed while the
                     // simulator sends nothing. ReceiveMessage dispatches the queued messages to
                     // the OnRecv handlers on this thread.
-                    if (simEvent.WaitOne(200))
+                    if (_sim != null && simEvent.WaitOne(200))
                     {
                         _sim.ReceiveMessage();
                     }

@@ -53,6 +53,16 @@ public class UploadTests : IDisposable
     }
 
     [Fact]
+    public void WhileTheSimulatorIsOffTheStatusStillFollowsTheUploads()
+    {
+        Environment.SetEnvironmentVariable("SIMCONNECT_FEED", null);
+        Segment(_spool, "telemetry", "s1", "{\"v\":1}");
+        var engine = new TelemetryEngine(new Config { Url = _server.Url, Spool = _spool }, "tok");
+
+        RunUntil(engine.Run, () => engine.Status.UploadBatches == 1 && engine.Status.UploadRecords == 1);
+    }
+
+    [Fact]
     public void A401SetsAuthFailedAndKeepsTheSegments()
     {
         _server.Status = 401;
