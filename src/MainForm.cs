@@ -122,12 +122,18 @@ sealed class MainForm : Form
         base.OnFormClosing(e);
     }
 
+    // Quit: stop the engine, which sends the last batch, before the process ends.
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        StopEngine();
+        base.OnFormClosed(e);
+    }
+
     protected override void Dispose(bool disposing)
     {
         if (disposing)
         {
             _refresh.Dispose();
-            StopEngine();
             _tray.Dispose();
         }
         base.Dispose(disposing);
