@@ -56,14 +56,8 @@ public class MainFormTests : IDisposable
     [Fact]
     public void SavingTheDumpAsAnArchiveListsItWithItsFlights()
     {
-        var spool = TempDir();
         var cfg = new Config { DumpEnabled = true, Dump = TempDir(), AutoDetect = false };
-        var dump = new SpoolDump(cfg.Dump, 100);
-        foreach (var session in new[] { "s1", "s2" })
-        {
-            dump.Copy(Segment(spool, "telemetry", session, "{\"v\":1}"));
-            dump.Copy(Segment(spool, "properties", session, "{\"v\":2}"));
-        }
+        var dump = DumpOfTwoSessions(cfg.Dump);
 
         using var form = Open(cfg);
         Find<TextBox>(form, "archiveName").Text = "practice 1";

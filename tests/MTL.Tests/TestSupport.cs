@@ -35,6 +35,19 @@ static class TestSupport
         return Directory.GetFiles(Path.Combine(spoolDir, stream), $"{stream}-{sessionId}-*.ndjson").Single();
     }
 
+    /// <summary>A dump folder holding a telemetry and a properties segment for each of two sessions.</summary>
+    public static SpoolDump DumpOfTwoSessions(string dumpDir)
+    {
+        var spool = TempDir();
+        var dump = new SpoolDump(dumpDir, 100);
+        foreach (var session in new[] { "s1", "s2" })
+        {
+            dump.Copy(Segment(spool, "telemetry", session, "{\"v\":1}"));
+            dump.Copy(Segment(spool, "properties", session, "{\"v\":2}"));
+        }
+        return dump;
+    }
+
     /// <summary>Runs a loop that takes a token on its own thread until done() holds, then stops it.</summary>
     public static void RunUntil(Action<CancellationToken> run, Func<bool> done, int seconds = 20)
     {

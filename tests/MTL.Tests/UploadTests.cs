@@ -147,13 +147,7 @@ public class UploadTests : IDisposable
     [Fact]
     public void ReplayingAnArchiveSendsEachFileOnceWithOneReplayIdPerSession()
     {
-        var spool = TempDir();
-        var dump = new SpoolDump(TempDir(), 100);
-        foreach (var session in new[] { "s1", "s2" })
-        {
-            dump.Copy(Segment(spool, "telemetry", session, "{\"v\":1}"));
-            dump.Copy(Segment(spool, "properties", session, "{\"v\":2}"));
-        }
+        var dump = DumpOfTwoSessions(TempDir());
         dump.CreateArchive("practice");
 
         var result = new Replayer(_server.Url, "tok").Run(dump.Archives().Single().Sessions, CancellationToken.None);
