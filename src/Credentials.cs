@@ -70,6 +70,8 @@ internal sealed class Credentials
         {
             byte[] dec = JsonSerializer.SerializeToUtf8Bytes(this);
             byte[] enc = ProtectedData.Protect(dec, Entropy, DataProtectionScope.CurrentUser);
+            // Windows won't overwrite a hidden file, so the last save's Hidden comes off first.
+            if (File.Exists(Path_)) File.SetAttributes(Path_, FileAttributes.Normal);
             File.WriteAllBytes(Path_, enc);
             // Best-effort: hide the file.
             try { File.SetAttributes(Path_, FileAttributes.Hidden); }
