@@ -42,6 +42,7 @@ sealed class Replayer
             if (session.PropertiesFiles == 0)
                 Log($"[replay] warning: no properties segment in this dump — the server has no aircraft title to stitch with.");
 
+            var batchesBefore = batches;
             foreach (var file in session.Files)
             {
                 if (ct.IsCancellationRequested) break;
@@ -65,7 +66,8 @@ sealed class Replayer
                 batches++;
                 records += batch.RecordCount;
             }
-            replayedSessions++;
+            // A session counts once something of it was sent and no cancellation cut it short.
+            if (batches > batchesBefore && !ct.IsCancellationRequested) replayedSessions++;
         }
 
         return new Result(batches, records, replayedSessions, ct.IsCancellationRequested ? "cancelled" : null);
