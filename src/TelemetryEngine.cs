@@ -476,7 +476,7 @@ sealed class TelemetryEngine
         }
         catch (COMException)
         {
-            _sim = null;   // simulator not running yet
+            Disconnect();   // simulator not running yet, or a call after the constructor failed
             return false;
         }
     }
