@@ -258,8 +258,9 @@ sealed class TelemetryEngine
     /// </summary>
     private double _enteredWorldSec;
     /// <summary>
-    /// Starts at -1 so that the first reported camera state counts as a change and fills in
-    /// Status.CameraDescription, unless that state is itself -1.
+    /// Starts at -1, and goes back to -1 while waiting for the simulator, so that the first
+    /// reported camera state counts as a change and fills in Status.CameraDescription, unless that
+    /// state is itself -1.
     /// </summary>
     private int _lastCameraState = -1;
     // the serialized shared part of the last properties row, to tell a change from a repeat
@@ -344,6 +345,7 @@ sealed class TelemetryEngine
                     {
                         Status.SimConnected = false;
                         Status.CameraDescription = "waiting for the simulator";
+                        _lastCameraState = -1;
                         // WaitOne on the token's handle returns true as soon as ct is cancelled,
                         // so shutdown does not wait out the full two seconds.
                         if (ct.WaitHandle.WaitOne(2000))
@@ -565,9 +567,9 @@ sealed class TelemetryEngine
         var cameraWorld = _cfg.CameraStatesInWorld.Contains(state)
                           && (Math.Abs(d.Latitude) >= 0.0001 || Math.Abs(d.Longitude) >= 0.0001);
 
-        // The description and the optional log line change only on a camera state transition, not
-        // on every frame.
-        if (state != _lastCameraState)
+        // The description and the optional log line change only when the camera state or the
+        // in-world result changes, not on every frame.
+        if (state != _lastCameraState || cameraWorld != _inWorld)
         {
             _lastCameraState = state;
             Status.CameraDescription = cameraWorld ? $"in the aircraft (camera {state})"
