@@ -59,7 +59,7 @@ sealed class TelemetryEngine
 
     // --- your flying variables -------------------------------------------------------
     //
-    // Pitch and bank are recorded with the sign of the SimVar reversed.
+    // Pitch and bank, live and at touchdown, are recorded with the sign of the SimVar reversed.
     //
     // The order of SimVars, the order of the TelemetryData fields, and the order the
     // fields are pulled out of the struct further down have to match exactly. They are
@@ -690,8 +690,8 @@ sealed class TelemetryEngine
             td_vs_fpm = Math.Round(d.TdVsFpm, 1),
             td_lat = Math.Round(d.TdLat, 7),
             td_lon = Math.Round(d.TdLon, 7),
-            td_pitch_deg = Math.Round(d.TdPitch, 2),
-            td_bank_deg = Math.Round(d.TdBank, 2),
+            td_pitch_deg = Math.Round(-d.TdPitch, 2),
+            td_bank_deg = Math.Round(-d.TdBank, 2),
             td_hdg_mag = Math.Round(d.TdHdgMag, 2),
             td_hdg_true = Math.Round(d.TdHdgTrue, 2),
 
