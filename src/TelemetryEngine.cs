@@ -383,7 +383,7 @@ sealed class TelemetryEngine
                     // For example, 3 pending files with an empty LastError show "sending", the
                     // same with error text show "retrying", and 0 pending shows "up to date"
                     // whatever LastError holds.
-                    Status.UploadState = _uploader.PendingFiles > 0
+                    Status.UploadState = Status.UploadPending > 0
                         ? (string.IsNullOrEmpty(_uploader.LastError) ? "sending" : "retrying")
                         : "up to date";
                 }
