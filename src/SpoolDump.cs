@@ -209,8 +209,7 @@ internal sealed class SpoolDump
     private string UniqueArchiveDir(string name)
     {
         string safe = new(name
-            .Select(c => char.IsLetterOrDigit(c) ? char.ToLowerInvariant(c) :
-                (c == ' ' || c == '-' || c == '_') ? '-' : '-')
+            .Select(c => char.IsLetterOrDigit(c) ? char.ToLowerInvariant(c) : '-')
             .ToArray());
         while (safe.Contains("--"))
         {
