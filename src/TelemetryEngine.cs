@@ -287,11 +287,11 @@ sealed class TelemetryEngine
     {
         // With 83 SimVars the struct must be 664 bytes. Adding one struct field without a SimVar
         // gives 672 / 8 = 84, and Run stops here before any connection or uploader is started.
-        var flightLayout = Marshal.SizeOf<TelemetryData>() / 8; // every field is one double
-        if (flightLayout != SimVars.Length)
+        var fieldCount = Marshal.SizeOf<TelemetryData>() / 8; // every field is one double
+        if (fieldCount != SimVars.Length)
         {
-            Log($"[sim] FATAL: TelemetryData has {flightLayout} fields but SimVars has {SimVars.Length} entries. They are positional — fix before flying.");
-            DiagnosticLog.Write("sim", $"struct/SimVars mismatch ({flightLayout} vs {SimVars.Length}) - not recording");
+            Log($"[sim] FATAL: TelemetryData has {fieldCount} fields but SimVars has {SimVars.Length} entries. They are positional — fix before flying.");
+            DiagnosticLog.Write("sim", $"struct/SimVars mismatch ({fieldCount} vs {SimVars.Length}) - not recording");
             return;
         }
 
