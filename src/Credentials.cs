@@ -36,16 +36,16 @@ internal sealed class Credentials
 
     public bool IsSignedIn => !string.IsNullOrEmpty(Token);
 
-    private static string Path_ => System.IO.Path.Combine(Config.ExeDir, FileName);
+    private static string FilePath => System.IO.Path.Combine(Config.ExeDir, FileName);
 
-    public static bool Exists() => File.Exists(Path_);
+    public static bool Exists() => File.Exists(FilePath);
 
     public static Credentials? Load()
     {
-        if (!File.Exists(Path_)) return null;
+        if (!File.Exists(FilePath)) return null;
         try
         {
-            byte[] enc = File.ReadAllBytes(Path_);
+            byte[] enc = File.ReadAllBytes(FilePath);
             byte[] dec = ProtectedData.Unprotect(enc, Entropy, DataProtectionScope.CurrentUser);
             return JsonSerializer.Deserialize<Credentials>(dec);
         }
@@ -71,10 +71,10 @@ internal sealed class Credentials
             byte[] dec = JsonSerializer.SerializeToUtf8Bytes(this);
             byte[] enc = ProtectedData.Protect(dec, Entropy, DataProtectionScope.CurrentUser);
             // Windows won't overwrite a hidden file, so the last save's Hidden comes off first.
-            if (File.Exists(Path_)) File.SetAttributes(Path_, FileAttributes.Normal);
-            File.WriteAllBytes(Path_, enc);
+            if (File.Exists(FilePath)) File.SetAttributes(FilePath, FileAttributes.Normal);
+            File.WriteAllBytes(FilePath, enc);
             // Best-effort: hide the file.
-            try { File.SetAttributes(Path_, FileAttributes.Hidden); }
+            try { File.SetAttributes(FilePath, FileAttributes.Hidden); }
             catch (IOException) { }   // attribute write can fail on some filesystems
             return true;
         }
@@ -88,7 +88,7 @@ internal sealed class Credentials
     /// <summary>Delete the credentials file, e.g. after logout.</summary>
     public static void Clear()
     {
-        try { if (File.Exists(Path_)) File.Delete(Path_); }
+        try { if (File.Exists(FilePath)) File.Delete(FilePath); }
         catch (IOException ex) { System.Console.WriteLine("[auth] couldn't remove file: " + ex.Message); }
     }
 }
