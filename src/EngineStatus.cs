@@ -1,5 +1,3 @@
-using Microsoft.FlightSimulator.SimConnect;
-
 namespace MsfsTelemetry;
 
 /// <summary>Live numbers shared between the telemetry loop and the tray UI.</summary>
